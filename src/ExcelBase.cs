@@ -102,10 +102,8 @@ namespace NPOI
                             string cell = row.Cells[c].ToString();
                             rowBuilder.Append(cell);
 
-                            // The separator test uses LastCellNum, which is one past the last
-                            // column index, not the count of stored cells. With a gap, the final
-                            // value can still get a trailing comma.
-                            if (c != row.LastCellNum - 1)
+                            // A comma follows every stored cell but the last one.
+                            if (c != celllength - 1)
                             {
                                 rowBuilder.Append(@",");
                             }
@@ -186,7 +184,7 @@ namespace NPOI
                 string name = createHeadElement.GetAttribute("Name");
                 string sWidth = createHeadElement.GetAttribute("Width");
                 int width = 20;
-                int.TryParse(sWidth, out width);
+                if (!int.TryParse(sWidth, out width)) width = 20;
                 m_ExcelHeadInfo.HeadList.Add(name);
                 m_ExcelHeadInfo.ColWidthList.Add(width);
             }
@@ -285,7 +283,7 @@ namespace NPOI
                 short height = 20;
                 // Row height defaults to 20 points when no Height is given. (short)(height * 20)
                 // wraps past 32767 twips.
-                short.TryParse(xHeight, out height);
+                if (!short.TryParse(xHeight, out height)) height = 20;
 
                 IRow rowRecord= sheet.CreateRow(rowline);
                 rowRecord.Height = (short)(height * 20);
@@ -410,7 +408,7 @@ namespace NPOI
                 string name = createHeadElement.GetAttribute("Name");
                 string sWidth = createHeadElement.GetAttribute("Width");
                 int width = 20;
-                int.TryParse(sWidth, out width);
+                if (!int.TryParse(sWidth, out width)) width = 20;
                 m_ExcelHeadInfo.HeadList.Add(name);
                 m_ExcelHeadInfo.ColWidthList.Add(width);
             }
@@ -503,7 +501,7 @@ namespace NPOI
             {
                 string xHeight = recordElement.GetAttribute("Height");
                 short height = 20;
-                short.TryParse(xHeight, out height);
+                if (!short.TryParse(xHeight, out height)) height = 20;
 
                 IRow rowRecord = sheet.CreateRow(rowline);
                 rowRecord.Height = (short)(height * 20);
@@ -526,9 +524,8 @@ namespace NPOI
                 }
                 rowline++;
             }
-            // Sheet index 0 here is the workbook's first sheet, which is whatever sheet came first
-            // in the existing file.
-            workbook.SetPrintArea(0, 0, m_ExcelHeadInfo.HeadList.Count - 1, 1, rowline - 1);
+            // The print area goes on the sheet just added, not on the workbook's first sheet.
+            workbook.SetPrintArea(workbook.GetSheetIndex(sheet), 0, m_ExcelHeadInfo.HeadList.Count - 1, 1, rowline - 1);
             sheet.PrintSetup.Scale = 100;
 
 
@@ -620,7 +617,7 @@ namespace NPOI
                     string name = createHeadElement.GetAttribute("Name");
                     string sWidth = createHeadElement.GetAttribute("Width");
                     int width = 20;
-                    int.TryParse(sWidth, out width);
+                    if (!int.TryParse(sWidth, out width)) width = 20;
                     info.HeadList.Add(name);
                     info.ColWidthList.Add(width);
                 }
@@ -699,7 +696,7 @@ namespace NPOI
                 {
                     string xHeight = recordElement.GetAttribute("Height");
                     short height = 20;
-                    short.TryParse(xHeight, out height);
+                    if (!short.TryParse(xHeight, out height)) height = 20;
 
                     IRow rowRecord = sheet.CreateRow(rowline);
                     rowRecord.Height = (short)(height * 20);
@@ -722,8 +719,8 @@ namespace NPOI
                     }
                     rowline++; 
                 }
-                // Sheet index 0 means every pass sets the print area of the first sheet.
-                workbook.SetPrintArea(0, 0, info .HeadList.Count - 1, 1, rowline - 1);
+                // Each pass sets the print area of the sheet it has just filled.
+                workbook.SetPrintArea(workbook.GetSheetIndex(sheet), 0, info .HeadList.Count - 1, 1, rowline - 1);
                 sheet.PrintSetup.Scale = 100;
             }
             // Three blank sheets are added only when there are no sheet descriptions, so the
