@@ -57,7 +57,7 @@ namespace NPOI
             NPOI.SS.UserModel.IWorkbook workbook = null;
             string FileExt = Path.GetExtension(excelpath);
             FileStream fs = File.OpenRead(excelpath);
-            if (FileExt.Equals(".xls"))
+            if (FileExt.Equals(".xls", StringComparison.OrdinalIgnoreCase))
             {
                 workbook = new NPOI.HSSF.UserModel.HSSFWorkbook(fs);
             }
@@ -65,6 +65,7 @@ namespace NPOI
             {
                 workbook = new NPOI.XSSF.UserModel.XSSFWorkbook(fs);
             }
+            fs.Close();
 
             XmlDocument doc = new XmlDocument();
             // The declaration states "Unicode" as the encoding. Anything that reads the output
@@ -94,15 +95,15 @@ namespace NPOI
                     row = isheet.GetRow(i);
                     if (row != null)
                     {
-                        // Cells holds only the cells that exist, so a blank cell in the middle is
-                        // not written, and later values move left in the joined string.
-                        int celllength = row.Cells.Count;
+                        // Every column up to the row's last cell is written, a missing cell as an
+                        // empty value, so later values keep their column positions.
+                        int celllength = row.LastCellNum;
                         for (int c = 0; c < celllength; c++)
                         {
-                            string cell = row.Cells[c].ToString();
+                            string cell = Convert.ToString(row.GetCell(c));
                             rowBuilder.Append(cell);
 
-                            // A comma follows every stored cell but the last one.
+                            // A comma follows every column but the last one.
                             if (c != celllength - 1)
                             {
                                 rowBuilder.Append(@",");
@@ -414,10 +415,10 @@ namespace NPOI
             }
             NPOI.SS.UserModel.IWorkbook workbook = null;
             string FileExt = Path.GetExtension(xMLExcelName);
-            // The source workbook is loaded fully from this stream before the same path is
-            // reopened for writing below.
+            // The source workbook is loaded fully from this stream, which is closed before the same
+            // path is reopened for writing below.
             FileStream fs = File.OpenRead(xMLExcelName);
-            if (FileExt.Equals(".xls"))
+            if (FileExt.Equals(".xls", StringComparison.OrdinalIgnoreCase))
             {
                 workbook = new NPOI.HSSF.UserModel.HSSFWorkbook(fs);
             }
@@ -425,8 +426,9 @@ namespace NPOI
             {
                 workbook = new NPOI.XSSF.UserModel.XSSFWorkbook(fs);
             }
+            fs.Close();
             // The sheet name must not already exist in the workbook.
-            HSSFSheet sheet = (HSSFSheet)workbook.CreateSheet(sheetName);
+            ISheet sheet = workbook.CreateSheet(sheetName);
 
             sheet.Header.Center = String.Format("&23{0}", m_ExcelHeadInfo.Title);
             sheet.Header.Right = "\n共&N页  第&P页";
@@ -496,7 +498,7 @@ namespace NPOI
             font.FontHeight = (short)(fontHeight * 20);//设置字体大小
             cellsytle.SetFont(font);
 
-            HSSFPatriarch patriarch = (HSSFPatriarch)sheet.CreateDrawingPatriarch();
+            IDrawing patriarch = sheet.CreateDrawingPatriarch();
             foreach (XmlElement recordElement in dateElement)
             {
                 string xHeight = recordElement.GetAttribute("Height");
@@ -535,7 +537,7 @@ namespace NPOI
             output.Close();
             return true;
         }
-        private void setPic(NPOI.SS.UserModel.IWorkbook workbook, HSSFPatriarch patriarch, string picData, string sExt, NPOI.SS.UserModel.ISheet sheet, int rowline, int col)
+        private void setPic(NPOI.SS.UserModel.IWorkbook workbook, IDrawing patriarch, string picData, string sExt, NPOI.SS.UserModel.ISheet sheet, int rowline, int col)
         {
             if (picData.Length <= 0)
                 return;
@@ -553,8 +555,8 @@ namespace NPOI
             {
                 format = workbook.AddPicture(arr, PictureType.DIB);
             }
-            HSSFClientAnchor anchor = new HSSFClientAnchor(10, 10, 0, 0, col, rowline, col + 1, rowline + 1);
-            HSSFPicture pic = (HSSFPicture)patriarch.CreatePicture(anchor, format);
+            IClientAnchor anchor = patriarch.CreateAnchor(10, 10, 0, 0, col, rowline, col + 1, rowline + 1);
+            IPicture pic = patriarch.CreatePicture(anchor, format);
         }
     }
     /// <summary>

@@ -72,9 +72,10 @@ namespace NPOI
         {
             bool runMutex = false;
             // The mutex is requested with initial ownership under a fixed name, and runMutex
-            // reports whether this process got it, but the value is never checked, so the jobs run
-            // either way.
+            // reports whether this process got it; a second instance started while one runs leaves
+            // at once, so two jobs never work on the same files together.
             System.Threading.Mutex mutex = new System.Threading.Mutex(true, "PMNPOIExcel",out runMutex);
+            if (!runMutex) return;
 
             string strExeFileName = System.Reflection.Assembly.GetExecutingAssembly().Location;
             // All settings and results go through RunMode.ini beside the executable, not the

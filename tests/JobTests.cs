@@ -114,24 +114,31 @@ namespace NPOI.Tests
             Assert.Equal(new[] { "3" }, Cells(book.GetSheet("Two"), 1));
             Assert.Equal("One!$A$2:$B$2", book.GetPrintArea(0));
             Assert.Equal("Two!$A$2:$A$2", book.GetPrintArea(1));
+            Assert.Equal(20 * 256, book.GetSheet("One").GetColumnWidth(0));
+            Assert.Equal(20 * 20, book.GetSheet("One").GetRow(1).Height);
         }
 
-        [Fact]
-        public void AddSheetAppendsASheetAndKeepsTheOldOnes()
+        [Theory]
+        [InlineData(".xls")]
+        [InlineData(".xlsx")]
+        public void AddSheetAppendsASheetAndKeepsTheOldOnes(string extension)
         {
-            var old = new HSSFWorkbook();
+            IWorkbook old = extension == ".xls" ? new HSSFWorkbook() : (IWorkbook)new XSSFWorkbook();
             old.CreateSheet("Old").CreateRow(0).CreateCell(0).SetCellValue("kept");
             old.SetPrintArea(0, "$A$1:$A$1");
-            Save(old, At("book.xls"));
-            WriteDataInfo("book.xls", "<R><C>a</C><C>1</C></R>");
+            Save(old, At("book" + extension));
+            WriteDataInfo("book" + extension, $"<R><C>a</C><C>1</C></R><R><C>b</C><C ext=\"PNG\" Data=\"{Png}\"/></R>");
             Assert.Equal("0", Run("AddSheet=1")["RunMode"]);
 
-            IWorkbook book = Open(At("book.xls"));
+            IWorkbook book = Open(At("book" + extension));
             Assert.Equal(new[] { "Old", "Data" }, Enumerable.Range(0, book.NumberOfSheets).Select(book.GetSheetName));
             Assert.Equal(new[] { "kept" }, Cells(book.GetSheet("Old"), 0));
             Assert.Equal(new[] { "a", "1" }, Cells(book.GetSheet("Data"), 2));
+            Assert.Single(book.GetAllPictures());
             Assert.Equal("Old!$A$1:$A$1", book.GetPrintArea(0));
-            Assert.Equal("Data!$A$2:$B$3", book.GetPrintArea(1));
+            Assert.Equal("Data!$A$2:$B$4", book.GetPrintArea(1));
+            Assert.Equal(20 * 256, book.GetSheet("Data").GetColumnWidth(1));
+            Assert.Equal(20 * 20, book.GetSheet("Data").GetRow(2).Height);
         }
 
         [Theory]
@@ -155,8 +162,8 @@ namespace NPOI.Tests
             doc.Load(At("outTable.xml"));
             XmlElement[] tables = doc.DocumentElement.ChildNodes.Cast<XmlElement>().ToArray();
             Assert.Equal(new[] { "First", "Second" }, tables.Select(t => t.GetAttribute("name")));
-            // Stored cells alone are joined, with no comma after the last one.
-            Assert.Equal(new[] { "a,c", "7" }, tables[0].ChildNodes.Cast<XmlElement>().Select(r => r.GetAttribute("data")));
+            // A missing cell is an empty value, so values keep their columns; no comma follows the last.
+            Assert.Equal(new[] { "a,,c", ",7" }, tables[0].ChildNodes.Cast<XmlElement>().Select(r => r.GetAttribute("data")));
             Assert.Empty(tables[1].ChildNodes);
         }
 
