@@ -46,7 +46,7 @@ namespace NPOI
         /// <summary>
         /// 读取Ini文件的值
         /// </summary>
-        static bool ReadInitFileInfo(string strAppName, string strKeyName, out string strKeyValue, string strFilePath)
+        static bool ReadIniFileInfo(string strAppName, string strKeyName, out string strKeyValue, string strFilePath)
         {
             // Callers get "0" whenever the file is missing or the key is absent, so an unset
             // Import or Multi flag selects the export path.
@@ -85,13 +85,13 @@ namespace NPOI
             try
             {
                 string strImport = "0";
-                ReadInitFileInfo("Log", "Import", out strImport, strIni);
+                ReadIniFileInfo("Log", "Import", out strImport, strIni);
                 // Only "1" selects import and only "0" selects export; any other value writes no
                 // result at all.
                 if (strImport == "1")
                 {
                     string strExcelPath = "0";
-                    ReadInitFileInfo("Log", "excelpath", out strExcelPath, strIni);
+                    ReadIniFileInfo("Log", "excelpath", out strExcelPath, strIni);
 
                     ExcelImport ei = new ExcelImport();
                     string strOutXmlFile = System.IO.Path.GetDirectoryName(strExeFileName) + "\\outTable.xml";
@@ -116,9 +116,9 @@ namespace NPOI
                 else if (strImport == "0")
                 {
                     string strMulti = "0";
-                    ReadInitFileInfo("Log", "Multi", out strMulti, strIni);
+                    ReadIniFileInfo("Log", "Multi", out strMulti, strIni);
                     string strAddSheet = "0";
-                    ReadInitFileInfo("Log", "AddSheet", out strAddSheet, strIni);
+                    ReadIniFileInfo("Log", "AddSheet", out strAddSheet, strIni);
                     // Multi is checked before AddSheet, so when both are "1" the multi-sheet
                     // export runs.
                     if (strMulti == "1")
@@ -136,8 +136,8 @@ namespace NPOI
                     }
                     else if (strAddSheet == "1")
                     {
-                        ExcelDataInfoAddOneSheet itself = new ExcelDataInfoAddOneSheet();
-                        if (!itself.AddOneSheetForXml())
+                        ExcelDataInfoAddOneSheet edia = new ExcelDataInfoAddOneSheet();
+                        if (!edia.AddOneSheetForXml())
                         {
                             WriteIniFileInfo("Log", "RunMode", "1", strIni);
                             WriteIniFileInfo("Log", "Log", "导出发现错误!", strIni);
