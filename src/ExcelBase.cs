@@ -256,8 +256,8 @@ namespace NPOI
             }
 
 
-            XmlElement dateElement = excelElement.ChildNodes.Item(1) as XmlElement;
-            string xFontHeight = dateElement.GetAttribute("FontHeight");
+            XmlElement dataElement = excelElement.ChildNodes.Item(1) as XmlElement;
+            string xFontHeight = dataElement.GetAttribute("FontHeight");
             int fontHeight = 0;
             int.TryParse(xFontHeight, out fontHeight);
 
@@ -278,7 +278,7 @@ namespace NPOI
             HSSFPatriarch patriarch = (HSSFPatriarch)sheet.CreateDrawingPatriarch();
             // Each child of the data element is one row, and each of its children is one cell in
             // column order starting at 0.
-            foreach (XmlElement recordElement in dateElement)
+            foreach (XmlElement recordElement in dataElement)
             {
                 string xHeight = recordElement.GetAttribute("Height");
                 short height = 20;
@@ -289,7 +289,7 @@ namespace NPOI
                 IRow rowRecord= sheet.CreateRow(rowline);
                 rowRecord.Height = (short)(height * 20);
                 int n = 0;
-                foreach (XmlElement dateRecord in recordElement)
+                foreach (XmlElement dataRecord in recordElement)
                 {
                     // The cell is created and styled even for a picture, so its borders show
                     // around the image.
@@ -297,15 +297,15 @@ namespace NPOI
                     inputcell.CellStyle = cellsytle;
                     // Any attribute at all marks the cell as a picture. Its text is ignored, and
                     // "ext" and "Data" are read, each "" when missing.
-                    if (dateRecord.HasAttributes)
+                    if (dataRecord.HasAttributes)
                     {
-                        string ext = dateRecord.GetAttribute("ext");
-                        string datacode = dateRecord.GetAttribute("Data");
+                        string ext = dataRecord.GetAttribute("ext");
+                        string datacode = dataRecord.GetAttribute("Data");
                         setPic(workbook, patriarch, datacode, ext, sheet, rowline, n);
                     }
                     else
                     {
-                        inputcell.SetCellValue(dateRecord.InnerText);
+                        inputcell.SetCellValue(dataRecord.InnerText);
                     }
                     n++;
                 }
@@ -481,8 +481,8 @@ namespace NPOI
             }
 
 
-            XmlElement dateElement = excelElement.ChildNodes.Item(1) as XmlElement;
-            string xFontHeight = dateElement.GetAttribute("FontHeight");
+            XmlElement dataElement = excelElement.ChildNodes.Item(1) as XmlElement;
+            string xFontHeight = dataElement.GetAttribute("FontHeight");
             int fontHeight = 0;
             int.TryParse(xFontHeight, out fontHeight);
 
@@ -499,7 +499,7 @@ namespace NPOI
             cellsytle.SetFont(font);
 
             IDrawing patriarch = sheet.CreateDrawingPatriarch();
-            foreach (XmlElement recordElement in dateElement)
+            foreach (XmlElement recordElement in dataElement)
             {
                 string xHeight = recordElement.GetAttribute("Height");
                 short height = 20;
@@ -508,19 +508,19 @@ namespace NPOI
                 IRow rowRecord = sheet.CreateRow(rowline);
                 rowRecord.Height = (short)(height * 20);
                 int n = 0;
-                foreach (XmlElement dateRecord in recordElement)
+                foreach (XmlElement dataRecord in recordElement)
                 {
                     NPOI.SS.UserModel.ICell inputcell = rowRecord.CreateCell(n);
                     inputcell.CellStyle = cellsytle;
-                    if (dateRecord.HasAttributes)
+                    if (dataRecord.HasAttributes)
                     {
-                        string ext = dateRecord.GetAttribute("ext");
-                        string datacode = dateRecord.GetAttribute("Data");
+                        string ext = dataRecord.GetAttribute("ext");
+                        string datacode = dataRecord.GetAttribute("Data");
                         setPic(workbook, patriarch, datacode, ext, sheet, rowline, n);
                     }
                     else
                     {
-                        inputcell.SetCellValue(dateRecord.InnerText);
+                        inputcell.SetCellValue(dataRecord.InnerText);
                     }
                     n++;
                 }
@@ -676,8 +676,8 @@ namespace NPOI
                 }
 
 
-                XmlElement dateElement = sheetInfoElement.ChildNodes.Item(1) as XmlElement;
-                string xFontHeight = dateElement.GetAttribute("FontHeight");
+                XmlElement dataElement = sheetInfoElement.ChildNodes.Item(1) as XmlElement;
+                string xFontHeight = dataElement.GetAttribute("FontHeight");
                 int fontHeight = 0;
                 int.TryParse(xFontHeight, out fontHeight);
 
@@ -694,7 +694,7 @@ namespace NPOI
                 cellsytle.SetFont(font);
 
                 HSSFPatriarch patriarch = (HSSFPatriarch)sheet.CreateDrawingPatriarch();
-                foreach (XmlElement recordElement in dateElement)
+                foreach (XmlElement recordElement in dataElement)
                 {
                     string xHeight = recordElement.GetAttribute("Height");
                     short height = 20;
@@ -703,19 +703,19 @@ namespace NPOI
                     IRow rowRecord = sheet.CreateRow(rowline);
                     rowRecord.Height = (short)(height * 20);
                     int n = 0;
-                    foreach (XmlElement dateRecord in recordElement)
+                    foreach (XmlElement dataRecord in recordElement)
                     {
                         NPOI.SS.UserModel.ICell inputcell = rowRecord.CreateCell(n);
                         inputcell.CellStyle = cellsytle;
-                        if (dateRecord.HasAttributes)
+                        if (dataRecord.HasAttributes)
                         {
-                            string ext = dateRecord.GetAttribute("ext");
-                            string datacode = dateRecord.GetAttribute("Data");
+                            string ext = dataRecord.GetAttribute("ext");
+                            string datacode = dataRecord.GetAttribute("Data");
                             setPic(workbook, patriarch, datacode, ext, sheet, rowline, n);
                         }
                         else
                         {
-                            inputcell.SetCellValue(dateRecord.InnerText);
+                            inputcell.SetCellValue(dataRecord.InnerText);
                         }
                         n++;
                     }
