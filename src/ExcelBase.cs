@@ -83,7 +83,7 @@ namespace NPOI
                 XmlElement newElem = doc.CreateElement("table");
                 rootElem.AppendChild(newElem);
                 newElem.SetAttribute("name", workbook.GetSheetName(j));
-                IRow row = (IRow)isheet.GetRow(0);
+                IRow row = isheet.GetRow(0);
 
                 // LastRowNum is zero-based and inclusive, hence "<=". Missing rows come back as
                 // null and produce no element.
@@ -192,7 +192,7 @@ namespace NPOI
             HSSFWorkbook workbook = new HSSFWorkbook();
             // The data sheet is created first so it is sheet index 0, the index the print area
             // call below refers to. The three blank sheets follow it.
-            HSSFSheet sheet = (HSSFSheet)workbook.CreateSheet(sheetName);
+            ISheet sheet = workbook.CreateSheet(sheetName);
             workbook.CreateSheet("Sheet1");
             workbook.CreateSheet("Sheet2");
             workbook.CreateSheet("Sheet3");
@@ -353,7 +353,7 @@ namespace NPOI
             // and ends at the top-left of the next cell diagonally, so the picture fills that one
             // cell.
             HSSFClientAnchor anchor = new HSSFClientAnchor(10, 10, 0, 0, col, rowline, col + 1, rowline + 1);
-            HSSFPicture pic = (HSSFPicture)patriarch.CreatePicture(anchor, format);
+            patriarch.CreatePicture(anchor, format);
         }
     }
 
@@ -556,7 +556,7 @@ namespace NPOI
                 format = workbook.AddPicture(arr, PictureType.DIB);
             }
             IClientAnchor anchor = patriarch.CreateAnchor(10, 10, 0, 0, col, rowline, col + 1, rowline + 1);
-            IPicture pic = patriarch.CreatePicture(anchor, format);
+            patriarch.CreatePicture(anchor, format);
         }
     }
     /// <summary>
@@ -592,7 +592,7 @@ namespace NPOI
                 // The sheet's Title attribute names the tab, and the head element's Title is the
                 // printed title row. Two sheets with the same name are not allowed in one
                 // workbook.
-                HSSFSheet sheet = (HSSFSheet)workbook.CreateSheet(title);
+                ISheet sheet = workbook.CreateSheet(title);
 
                 XmlElement headElement = sheetInfoElement.ChildNodes.Item(0) as XmlElement;
                 // A fresh head info per sheet keeps column lists from one sheet out of the next.
@@ -761,7 +761,7 @@ namespace NPOI
                 format = workbook.AddPicture(arr, PictureType.DIB);
             }
             HSSFClientAnchor anchor = new HSSFClientAnchor(10, 10, 0, 0, col, rowline, col + 1, rowline + 1);
-            HSSFPicture pic = (HSSFPicture)patriarch.CreatePicture(anchor, format);
+            patriarch.CreatePicture(anchor, format);
         }
     }
 }
